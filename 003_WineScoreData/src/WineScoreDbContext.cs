@@ -37,6 +37,17 @@ public class WineScoreDbContext : DbContext
         // Each committee scores a sample at most once, so rescoring must update the existing row.
         modelBuilder.Entity<Score>().HasIndex(s => new { s.SampleId, s.CommitteeId }).IsUnique();
 
+        // Raw SQL inserts an organizer with only Name, IsRegistered and LicenseCode, so the label
+        // settings get the same defaults in the database as in Organizer.
+        modelBuilder.Entity<Organizer>(o =>
+        {
+            o.Property(x => x.LastLabelCopyCount).HasDefaultValue(1);
+            o.Property(x => x.UseLabelPrinter).HasDefaultValue(false);
+            o.Property(x => x.SingleLabelOffsetTopMm).HasDefaultValue(90f);
+            o.Property(x => x.SingleLabelOffsetLeftMm).HasDefaultValue(150f);
+            o.Property(x => x.SingleLabelFontSize).HasDefaultValue(48);
+        });
+
         // Seed rows carry fixed Ids because migrations track them by key; changing an Id becomes a
         // delete and insert in the next migration.
         modelBuilder.Entity<ResidualSugar>().HasData(

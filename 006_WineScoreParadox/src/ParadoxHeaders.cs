@@ -57,23 +57,24 @@ internal static partial class ParadoxHeaderReader
         int numRecords = BinaryPrimitives.ReadInt32LittleEndian(fixedHeader.AsSpan(0x06, 4));
         int firstBlock = BinaryPrimitives.ReadUInt16LittleEndian(fixedHeader.AsSpan(0x0E, 2));
         // FileBlocks caps the block walk when records are enumerated.
-        int fileBlocks = BinaryPrimitives.ReadUInt16LittleEndian(fixedHeader.AsSpan(0x1E, 2));
+        int fileBlocks = BinaryPrimitives.ReadUInt16LittleEndian(fixedHeader.AsSpan(0x0C, 2));
         int numFields = BinaryPrimitives.ReadUInt16LittleEndian(fixedHeader.AsSpan(0x21, 2));
 
         var header = new ParadoxHeaderInfo(recordSize, headerSize, fileType, maxTableSize,
             numRecords, firstBlock, fileBlocks, numFields);
 
-        var types = new byte[numFields];
-        stream.ReadExactly(types);
+        // Tabulky verze 4.x a novější mají za pevnou částí ještě záhlaví dat (0x20 bajtů).
+        byte fileVersionId = fixedHeader[0x39];
+        if (fileVersionId >= 5)
+            stream.ReadExactly(new byte[DataHeaderSize]);
 
-        // Tabulky starší verze a podporované typy mají 1 bajt navíc (starý "FieldTable").
-        int fileHeaderSize = fixedHeader[0x38] != 0 ? headerSize + 1 : headerSize;
-        int bytesRead = FixedHeaderSize + numFields;
+        // Each field descriptor is two bytes: the type and the size in bytes.
+        var descriptors = new byte[numFields * 2];
+        stream.ReadExactly(descriptors);
 
-        // The header is skipped up to where the field names start; if the types already reach past
-        // that point nothing is skipped.
-        if (fileHeaderSize > bytesRead)
-            stream.ReadExactly(new byte[fileHeaderSize - bytesRead]);
+        // The table name pointer, one name pointer per field and the table name itself (261 bytes
+        // in 7.x tables, 79 before) are skipped up to where the field names start.
+        stream.ReadExactly(new byte[4 + numFields * 4 + (fileVersionId >= 12 ? 261 : 79)]);
 
         var names = new string[numFields];
         for (int i = 0; i < numFields; i++)
@@ -81,12 +82,12 @@ internal static partial class ParadoxHeaderReader
 
         var fields = new List<ParadoxField>(numFields);
         int offset = 0;
-        // Field offsets are running totals of the sizes fixed by type, so fields sit back to back
-        // in the order they are defined.
+        // Field offsets are running totals of the descriptor sizes, so fields sit back to back in
+        // the order they are defined.
         for (int i = 0; i < numFields; i++)
         {
-            var type = (ParadoxFieldType)types[i];
-            int size = FieldSize(type);
+            var type = (ParadoxFieldType)descriptors[i * 2];
+            int size = FieldSize(type, descriptors[i * 2 + 1]);
             fields.Add(new ParadoxField(names[i], type, size, offset));
             offset += size;
         }
@@ -98,6 +99,10 @@ internal static partial class ParadoxHeaderReader
 
         return (header, fields);
     }
+
+    /// <summary>Šířka pole v záznamu: u BCD udává deskriptor počet desetinných míst a pole má vždy 17 bajtů.</summary>
+    private static int FieldSize(ParadoxFieldType type, int descriptorSize) =>
+        type == ParadoxFieldType.Bcd ? 17 : descriptorSize;
 
     private static string ReadNullTerminatedString(Stream stream)
     {
