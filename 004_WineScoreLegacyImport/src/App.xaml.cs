@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WineScore.LegacyImport
+{
+    public partial class App : Application
+    {
+    }
+}
