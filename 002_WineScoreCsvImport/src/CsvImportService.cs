@@ -229,10 +229,10 @@ public static class CsvImportService
     /// </summary>
     private static TasterPreference ParsePreference(string? text)
     {
-        // Empty or unrecognised input falls back to Both.
+        // Empty or unrecognised input falls back to None.
         if (string.IsNullOrWhiteSpace(text))
         {
-            return TasterPreference.Both;
+            return TasterPreference.None;
         }
 
         string value = text.Trim().ToLowerInvariant();
@@ -247,7 +247,7 @@ public static class CsvImportService
             return TasterPreference.Red;
         }
 
-        return TasterPreference.Both;
+        return TasterPreference.None;
     }
 
     /// <summary>
