@@ -95,7 +95,7 @@ public partial class AutomaticSeatingDialog : FluentWindow
     {
         var whiteChairSlotsWanted = _chairCandidates.Count(r => r.Degustator.Preference == TasterPreference.White);
         var redChairSlotsWanted = _chairCandidates.Count(r => r.Degustator.Preference == TasterPreference.Red);
-        var neutralChairCandidates = _chairCandidates.Count(r => r.Degustator.Preference == TasterPreference.Neutral);
+        var neutralChairCandidates = _chairCandidates.Count(r => r.Degustator.Preference == TasterPreference.None);
 
         // Clamped at zero so that a surplus of one preference does not produce a negative
         // shortfall that would offset the other colour.
@@ -503,10 +503,10 @@ public partial class AutomaticSeatingDialog : FluentWindow
         // shows each table's full staff.
         var assignments = _chairCandidates
             .Where(r => r.AssignedCommittee != null)
-            .Select(r => new KomiseDegustator { Committee = r.AssignedCommittee!, Degustator = r.Degustator, Role = CommitteeRole.Predseda })
+            .Select(r => new KomiseDegustator { Committee = r.AssignedCommittee!, Degustator = r.Degustator, Role = CommitteeRole.Chairperson })
             .Concat(_memberCandidates
                 .Where(r => r.AssignedCommittee != null)
-                .Select(r => new KomiseDegustator { Committee = r.AssignedCommittee!, Degustator = r.Degustator, Role = CommitteeRole.Clen }))
+                .Select(r => new KomiseDegustator { Committee = r.AssignedCommittee!, Degustator = r.Degustator, Role = CommitteeRole.Member }))
             .ToList();
 
         if (assignments.Count == 0)

@@ -11,6 +11,6 @@ public record CommitteeRoleOption(CommitteeRole Value, string Label)
     public static readonly IReadOnlyList<CommitteeRoleOption> All =
     [
         new(CommitteeRole.Member, "Člen"),
-        new(CommitteeRole.Chair, "Předseda")
+        new(CommitteeRole.Chairperson, "Předseda")
     ];
 }

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using WineScore.App.Views;
 using WineScore.Data.Entities;
 
 namespace WineScore.App;

@@ -180,7 +180,7 @@ public partial class SampleDialog : FluentWindow
 
     private async void OnNewWinePredicate(object sender, RoutedEventArgs e)
     {
-        var dialog = new InputDialog("Nový přívlastek", "Název:") { Owner = this };
+        var dialog = new InputDialog("Nový přívlastek", "Název:", string.Empty) { Owner = this };
         if (dialog.ShowDialog() != true) return;
 
         var predicate = new WinePredicate { Name = dialog.InputText };

@@ -49,7 +49,7 @@ public sealed class TasterPreferenceChoiceRow : System.ComponentModel.INotifyPro
         }
     }
 
-    public TasterPreference Choice => IsWhite ? TasterPreference.White : (IsRed ? TasterPreference.Red : TasterPreference.Unselected);
+    public TasterPreference Choice => IsWhite ? TasterPreference.White : (IsRed ? TasterPreference.Red : TasterPreference.None);
 
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
@@ -59,7 +59,7 @@ public partial class TasterPreferenceChoiceDialog : FluentWindow
 {
     /// <summary>
     /// Stays null when the dialog is cancelled; after OK it holds every listed taster, including
-    /// those left Unselected.
+    /// those left without a preference.
     /// </summary>
     public IReadOnlyDictionary<Degustator, TasterPreference>? Result { get; private set; }
     private readonly List<TasterPreferenceChoiceRow> _rows;

@@ -14,7 +14,7 @@ public record TasterPreferenceOption(TasterPreference Value, string Label)
 {
     public static readonly IReadOnlyList<TasterPreferenceOption> All =
     [
-        new(TasterPreference.Unselected, "Bez preference"),
+        new(TasterPreference.None, "Bez preference"),
         new(TasterPreference.White, "Bílé"),
         new(TasterPreference.Red, "Červené")
     ];

@@ -1,5 +1,6 @@
 using System.Windows;
 using Wpf.Ui.Controls;
+using WineScore.App.Views;
 using WineScore.Data.Entities;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
@@ -32,7 +33,7 @@ public partial class WinemakerDialog : FluentWindow
             municipalities.ToList(),
             m => m.Name,
             (m, text) => (m.Name + " " + m.PostalCode).Replace(" ", "").Contains(text.Replace(" ", ""), StringComparison.OrdinalIgnoreCase),
-            MunicipalityDropdownToggle, dropdownHeight: 30);
+            MunicipalityDropdownToggle, 30);
         // No match, including a null MunicipalityId, passes null and leaves nothing selected.
         _municipalitySearch.SetSelected(municipalities.FirstOrDefault(m => m.Id == Result.MunicipalityId));
 

@@ -122,10 +122,9 @@ public static class CollectionAverageExporter
         IReadOnlyList<ScoreOverviewRow> rows,
         int bestSampleCount)
     {
-        // Only winemaker representation entries count toward a collection. WinemakerId is
-        // dereferenced with !, so such a row without an id throws.
+        // Every sample is its winemaker's own entry, so all rows count toward a collection.
+        // WinemakerId is dereferenced with !, so a row without an id throws.
         var groups = rows
-            .Where(r => r.EntryRole == EntryRoles.WinemakerRepresentation)
             .GroupBy(r => r.WinemakerId!.Value);
 
         var winemakerCollections = groups

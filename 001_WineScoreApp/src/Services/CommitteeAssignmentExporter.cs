@@ -109,7 +109,7 @@ public static class CommitteeAssignmentExporter
                                     // The chairman sorts first because true orders after false and
                                     // the sort is descending. Everyone else follows in name order.
                                     var members = groupAssignments
-                                        .OrderByDescending(k => k.Role == CommitteeRole.Chairman)
+                                        .OrderByDescending(k => k.Role == CommitteeRole.Chairperson)
                                         .ThenBy(m => m.Degustator.Name)
                                         .ToList();
 
@@ -119,7 +119,7 @@ public static class CommitteeAssignmentExporter
                                     int degIndex = 1;
                                     foreach (var a in members)
                                     {
-                                        var label = a.Role == CommitteeRole.Chairman ? "Předseda stolu:" : $"Degustátor {degIndex++}:";
+                                        var label = a.Role == CommitteeRole.Chairperson ? "Předseda stolu:" : $"Degustátor {degIndex++}:";
                                         // A missing municipality prints as an empty cell, so the
                                         // member row keeps its three-part layout.
                                         var municipality = a.Degustator.Municipality?.Name ?? string.Empty;
@@ -158,7 +158,7 @@ public static class CommitteeAssignmentExporter
         // One difference is that no taster numbers are written to the sheet.
         var sorted = assignments
             .OrderBy(a => a.Committee.CommitteeNumber)
-            .ThenByDescending(a => a.Role == CommitteeRole.Chairman)
+            .ThenByDescending(a => a.Role == CommitteeRole.Chairperson)
             .ThenBy(a => a.Degustator.Name)
             .ToList();
 
@@ -172,7 +172,7 @@ public static class CommitteeAssignmentExporter
                 : string.Empty;
             ws.Cell(row, 1).Value = a.Committee.CommitteeNumber;
             ws.Cell(row, 2).Value = a.Degustator.Name;
-            ws.Cell(row, 3).Value = a.Role == CommitteeRole.Chairman ? "Předseda" : "Člen";
+            ws.Cell(row, 3).Value = a.Role == CommitteeRole.Chairperson ? "Předseda" : "Člen";
             ws.Cell(row, 4).Value = varietiesText;
             row++;
         }

@@ -28,13 +28,13 @@ public static class MemberSeatingPlanner
         }
 
         var whiteOnly = remainingPool
-            .Where(d => d.Preference == TasterPreference.WhiteWine)
+            .Where(d => d.Preference == TasterPreference.White)
             .OrderBy(_ => random.Next()).ToList();
         var redOnly = remainingPool
-            .Where(d => d.Preference == TasterPreference.RedWine)
+            .Where(d => d.Preference == TasterPreference.Red)
             .OrderBy(_ => random.Next()).ToList();
         var none = remainingPool
-            .Where(d => d.Preference == TasterPreference.Any)
+            .Where(d => d.Preference == TasterPreference.None)
             .OrderBy(_ => random.Next()).ToList();
 
         // Split the preference-less degustators so that both wine types end up with

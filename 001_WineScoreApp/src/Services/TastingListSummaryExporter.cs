@@ -197,7 +197,7 @@ public static class TastingListSummaryExporter
                                 list.Item().PaddingBottom(14).Row(r =>
                                 {
                                     r.ConstantItem(20).Text($"{index}.");
-                                    r.ConstantItem(180).Text(k.Degustator.Name + (k.Role == CommitteeRole.Předseda ? " (předseda)" : ""));
+                                    r.ConstantItem(180).Text(k.Degustator.Name + (k.Role == CommitteeRole.Chairperson ? " (předseda)" : ""));
                                     r.RelativeItem().AlignBottom().LineHorizontal(0.75f).LineColor(Colors.Grey.Darken1);
                                 });
                                 index++;
@@ -233,7 +233,7 @@ public static class TastingListSummaryExporter
             // Unlike the PDF, the Excel export always includes the grade, sugar, taster and note
             // columns; only the split sample number changes the layout.
             headers.AddRange(new[] { "Ročník", "Přívlastek", "Cukernatost" });
-            headers.AddRange(tasters.Select(k => k.Degustator.Name + (k.Role == CommitteeRole.Předseda ? " (předseda)" : "")));
+            headers.AddRange(tasters.Select(k => k.Degustator.Name + (k.Role == CommitteeRole.Chairperson ? " (předseda)" : "")));
             headers.Add("Průměr");
             headers.Add("Poznámka");
             for (var c = 0; c < headers.Count; c++)
@@ -281,7 +281,7 @@ public static class TastingListSummaryExporter
     /// </summary>
     private static List<KomiseDegustator> OrderedTasters(IReadOnlyDictionary<int, List<KomiseDegustator>> tastersByCommitteeId, int committeeId)
         => (tastersByCommitteeId.TryGetValue(committeeId, out var list) ? list : new List<KomiseDegustator>())
-            .OrderByDescending(k => k.Role == CommitteeRole.Předseda)
+            .OrderByDescending(k => k.Role == CommitteeRole.Chairperson)
             .ThenBy(k => k.Degustator.Name)
             .ToList();
 }

@@ -12,7 +12,7 @@ public partial class MainViewModel : ObservableObject
     /// Maps committee id to its distinct grape variety names for the selected year, sorted by
     /// ordinal-insensitive default string order; committees with no assigned samples are absent.
     /// </summary>
-    private async Task<Dictionary<int, List<string>>> GetSampleGrapesAsync()
+    public async Task<Dictionary<int, List<string>>> LoadCommitteeVarietyNamesAsync()
     {
         if (SelectedExhibitionYear is null) return new Dictionary<int, List<string>>();
         await using var db = await _dbContextFactory.CreateDbContextAsync();

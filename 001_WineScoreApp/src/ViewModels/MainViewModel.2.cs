@@ -92,6 +92,56 @@ public partial class MainViewModel : ObservableObject
         };
     }
 
+    /// <summary>
+    /// A newly selected year loads its samples, tables, scores and registrations, and is stored as
+    /// the year that InitializeAsync opens at the next start.
+    /// </summary>
+    async partial void OnSelectedExhibitionYearChanged(ExhibitionYear? value)
+    {
+        OnPropertyChanged(nameof(ExhibitionTitleText));
+        if (value is not null)
+        {
+            _appSettingsService.Current.LastOpenedExhibitionYearId = value.Id;
+            _appSettingsService.Save();
+        }
+
+        await LoadSamplesAsync();
+        await ReloadDegustatorsAsync();
+    }
+
+    /// <summary>
+    /// A newly selected table shows its samples, seated tasters, score rows and colour.
+    /// </summary>
+    async partial void OnSelectedCommitteeChanged(Committee? value)
+    {
+        RebuildAllocatedSamples();
+        NotifyTableColorCounts();
+        await ReloadCommitteeTastersAsync();
+        await RebuildCommitteeScoreRowsAsync();
+    }
+
+    partial void OnOrganizerNameChanged(string value) => OnPropertyChanged(nameof(ExhibitionTitleText));
+
+    partial void OnWinemakerFilterChanged(string value) => WinemakersView.Refresh();
+
+    partial void OnSampleFilterChanged(string value) => SamplesView.Refresh();
+
+    partial void OnUnallocatedSampleFilterChanged(string value) => UnallocatedSamplesView.Refresh();
+
+    partial void OnDegustatorFilterChanged(string value) => DegustatorsView.Refresh();
+
+    partial void OnScoreFilterChanged(string value) => ScoreOverviewView.Refresh();
+
+    /// <summary>
+    /// The winemaker suggestions follow the same filter as the unregistered tasters.
+    /// </summary>
+    partial void OnUnregisteredDegustatorFilterChanged(string value)
+    {
+        UnregisteredDegustatorsView.Refresh();
+        OnPropertyChanged(nameof(MatchingWinemakers));
+        OnPropertyChanged(nameof(ShowWinemakerSuggestions));
+    }
+
     public int RegisteredWhitePreferenceCount => Degustators.Count(d => d.IsRegisteredInCurrentExhibition && d.Preference == TasterPreference.White);
     public int RegisteredRedPreferenceCount => Degustators.Count(d => d.IsRegisteredInCurrentExhibition && d.Preference == TasterPreference.Red);
     public int RegisteredNonePreferenceCount => Degustators.Count(d => d.IsRegisteredInCurrentExhibition && d.Preference == TasterPreference.None);
@@ -310,7 +360,7 @@ public partial class MainViewModel : ObservableObject
     {
         var (whites, reds) = CountLeanings(committeeId);
         if (whites == 0 && reds == 0)
-            return TableColorCategory.None;
+            return TableColorCategory.Empty;
         // A tie between white and red samples resolves to Red.
         return whites > reds ? TableColorCategory.White : TableColorCategory.Red;
     }
@@ -334,7 +384,7 @@ public partial class MainViewModel : ObservableObject
         Committees.Where(c => GetTableColorCategory(c) == color).ToList();
 
     public TableColorCategory SelectedCommitteeColorCategory =>
-        SelectedCommittee is not null ? GetTableColorCategory(SelectedCommittee) : TableColorCategory.None;
+        SelectedCommittee is not null ? GetTableColorCategory(SelectedCommittee) : TableColorCategory.Empty;
 
     /// <summary>
     /// Recolouring is offered only as a switch between White and Red; a table whose colour is None

@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using WineScore.App.Services;
+using WineScore.App.Views;
 using WineScore.Data;
 using WineScore.Data.Entities;
 

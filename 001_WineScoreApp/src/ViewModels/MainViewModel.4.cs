@@ -2,7 +2,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
-using WineScore.App.Dialogs;
 using WineScore.App.Services;
 using WineScore.Data;
 using WineScore.Data.Entities;

@@ -119,7 +119,7 @@ public partial class MainViewModel : ObservableObject
             {
                 CommitteeId = selectedCommittee.Id,
                 DegustatorId = degustator.Id,
-                Role = RoleToAssign
+                Role = RoleToAssign ?? CommitteeRole.Member
             });
         }
 
@@ -197,10 +197,10 @@ public partial class MainViewModel : ObservableObject
     }
 
     public Task<IReadOnlyList<string>> SaveChairAssignmentsAsync(IReadOnlyList<(Degustator Degustator, Committee Committee)> assignments)
-        => SaveCommitteeSeatingAsync(assignments, CommitteeRole.Chair);
+        => SaveCommitteeSeatingAsync(assignments, CommitteeRole.Chairperson);
 
     public Task<IReadOnlyList<string>> SaveMemberAssignmentsAsync(IReadOnlyList<(Degustator Degustator, Committee Committee)> assignments)
-        => SaveCommitteeSeatingAsync(assignments, CommitteeRole.Taster);
+        => SaveCommitteeSeatingAsync(assignments, CommitteeRole.Member);
 
     // Hromadné uložení sezení členy i předsedy - vstup je předem promyšlený seznam
     // (Degustator, Committee) dvojic, nepracuju s křížkem ani s aktuálním

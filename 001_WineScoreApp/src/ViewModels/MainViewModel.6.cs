@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using WineScore.App.Auth;
 using WineScore.Data;
 using WineScore.Data.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -123,9 +122,10 @@ public partial class MainViewModel : ObservableObject
     private async Task NewWinemakerAsync()
     {
         var dialog = new WinemakerDialog(
+            existing: null,
             municipalities: Municipalities,
             existingWinemakers: Winemakers,
-            onSaveMunicipality: SaveNewMunicipalityAsync)
+            saveNewMunicipality: SaveNewMunicipalityAsync)
         {
             Owner = Application.Current.MainWindow,
         };
@@ -140,10 +140,10 @@ public partial class MainViewModel : ObservableObject
         if (SelectedWinemaker is null) return;
 
         var dialog = new WinemakerDialog(
-            winemaker: SelectedWinemaker,
+            existing: SelectedWinemaker,
             municipalities: Municipalities,
             existingWinemakers: Winemakers,
-            onSaveMunicipality: SaveNewMunicipalityAsync)
+            saveNewMunicipality: SaveNewMunicipalityAsync)
         {
             Owner = Application.Current.MainWindow,
         };

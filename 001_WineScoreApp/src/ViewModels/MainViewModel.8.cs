@@ -7,7 +7,6 @@ using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using WineScore.App.Models;
 using WineScore.App.Services;
 using WineScore.App.Views;
 using WineScore.Data;

@@ -20,67 +20,10 @@ namespace WineScore.App.ViewModels;
 public partial class MainViewModel : ObservableObject
 {
     [ObservableProperty]
-    private int tasterCount;
-
-    [ObservableProperty]
-    private int totalCommitteeCount;
-
-    [ObservableProperty]
-    private int occupiedCommitteeCount;
-
-    [ObservableProperty]
-    private string organizerName = string.Empty;
-
-    [ObservableProperty]
-    private string organizerAddress = string.Empty;
-
-    [ObservableProperty]
-    private bool organizerIsRegistered;
-
-    [ObservableProperty]
-    private string licenseMunicipalityText = string.Empty;
-
-    [ObservableProperty]
-    private int lastLabelCopyCount;
-
-    [ObservableProperty]
-    private float singleLabelOffsetTopMm;
-
-    [ObservableProperty]
-    private float singleLabelOffsetLeftMm;
-
-    [ObservableProperty]
-    private int singleLabelFontSize;
-
-    [ObservableProperty]
-    private bool useLabelPrinter;
-
-    [ObservableProperty]
     private string? labelPrinterName;
 
     [ObservableProperty]
-    private float? labelPrinterHeightMm;
-
-    [ObservableProperty]
-    private float? labelPrinterWidthMm;
-
-    [ObservableProperty]
     private string? labelPrinterSizePresetName;
-
-    [ObservableProperty]
-    private ExhibitionYear? selectedExhibitionYear;
-
-    [ObservableProperty]
-    private string winemakerFilter = string.Empty;
-
-    [ObservableProperty]
-    private string sampleFilter = string.Empty;
-
-    [ObservableProperty]
-    private string unallocatedSampleFilter = string.Empty;
-
-    [ObservableProperty]
-    private Committee? selectedCommittee;
 
     /// <summary>
     /// Vrátí vybrané vzorky ze stolu zpět mezi nepřidělené. Hodnocení zapsaná k těmto vzorkům se smažou.

@@ -5,17 +5,15 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
-using WineScore.App.Infrastructure;
 using WineScore.App.Services;
 using WineScore.Data;
 using WineScore.Data.Entities;
 
 namespace WineScore.App.ViewModels;
 
-public partial class MainViewModel(IDbContextFactory<WineScoreDbContext> dbContextFactory,
-    AppSettingsService appSettingsService) : ObservableObject {
-    private readonly IDbContextFactory<WineScoreDbContext> _dbContextFactory = dbContextFactory;
-    private readonly AppSettingsService _appSettingsService = appSettingsService;
+public partial class MainViewModel : ObservableObject {
+    private readonly IDbContextFactory<WineScoreDbContext> _dbContextFactory;
+    private readonly AppSettingsService _appSettingsService;
 
     [ObservableProperty]
     private int tasterCount;
@@ -24,33 +22,10 @@ public partial class MainViewModel(IDbContextFactory<WineScoreDbContext> dbConte
     [ObservableProperty]
     private int occupiedCommitteeCount;
 
-    /// <summary>
-    /// Compared case-insensitively by ordinal, so these names must match stored wine type names
-    /// exactly apart from letter case, including the diacritics.
-    /// </summary>
-    private static readonly HashSet<string> WhiteLeaningWineTypeNames = new(StringComparer.OrdinalIgnoreCase) {
-        "Bílé",
-        "Perlivé",
-        "Růžové"
-    };
-
-    private static readonly HashSet<string> RedLeaningWineTypeNames = new(StringComparer.OrdinalIgnoreCase) {
-        "Červené"
-    };
-
-    /// <summary>
-    /// This set holds the union of the white-leaning and red-leaning names. Adding a name to either
-    /// of those sets does not update this one, so it has to be added here separately.
-    /// </summary>
-    private static readonly HashSet<string> LockedWineTypeNames = new(StringComparer.OrdinalIgnoreCase) {
-        "Bílé",
-        "Perlivé",
-        "Růžové",
-        "Červené"
-    };
-
     private int _organizerId;
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(OrganizerEditable), nameof(IsPaidEdition), nameof(IsFreeEdition),
+        nameof(OrganizerActionLabel), nameof(LicenseDisplayName), nameof(LicenseExpirationLabel))]
     private bool organizerIsRegistered;
     [ObservableProperty]
     private float singleLabelOffsetTopMm;
@@ -59,13 +34,9 @@ public partial class MainViewModel(IDbContextFactory<WineScoreDbContext> dbConte
     [ObservableProperty]
     private bool useLabelPrinter;
     [ObservableProperty]
-    private string labelPrinterName = "";
-    [ObservableProperty]
     private float? labelPrinterHeightMm;
     [ObservableProperty]
     private float? labelPrinterWidthMm;
-    [ObservableProperty]
-    private string labelPrinterSizePresetName = "";
     
     [ObservableProperty]
     private ExhibitionYear? selectedExhibitionYear;
@@ -104,7 +75,7 @@ public partial class MainViewModel(IDbContextFactory<WineScoreDbContext> dbConte
     [ObservableProperty]
     private Note? selectedNote;
 
-    private ScoreOverviewSortMode _scoreOverviewSortMode = ScoreOverviewSortMode.ByExhibitorAndGrapeVariety;
+    private ScoreOverviewSortMode _scoreOverviewSortMode = ScoreOverviewSortMode.ByPoints;
 
     /// <summary>
     /// These settings properties read AppSettingsService.Current on every access. They raise no
@@ -288,10 +259,10 @@ public partial class MainViewModel(IDbContextFactory<WineScoreDbContext> dbConte
 
     public int CommitteeAllocatedCount => CommitteeScoreRows.Count;
     /// <summary>
-    /// A row counts as scored as soon as at least one taster on it is tagged.
-    /// CommitteeUnscoredCount is therefore the number of rows with no tagged taster.
+    /// A row counts as scored as soon as its points are entered.
+    /// CommitteeUnscoredCount is therefore the number of rows without points.
     /// </summary>
-    public int CommitteeScoredCount => CommitteeScoreRows.Count(r => r.TaggedDegustators > 0);
+    public int CommitteeScoredCount => CommitteeScoreRows.Count(r => r.Points is not null);
     public int CommitteeUnscoredCount => CommitteeAllocatedCount - CommitteeScoredCount;
 
     /// <summary>Zpráva do prázdného stavu tabulky; null když data nejsou prázdná.</summary>
