@@ -503,10 +503,10 @@ public partial class AutomaticSeatingDialog : FluentWindow
         // shows each table's full staff.
         var assignments = _chairCandidates
             .Where(r => r.AssignedCommittee != null)
-            .Select(r => new KomiseDegustator { Committee = r.AssignedCommittee!, Degustator = r.Degustator, Role = CommitteeRole.Chairperson })
+            .Select(r => new KomiseDegustator { CommitteeId = r.AssignedCommittee!.Id, Committee = r.AssignedCommittee!, Degustator = r.Degustator, Role = CommitteeRole.Chairperson })
             .Concat(_memberCandidates
                 .Where(r => r.AssignedCommittee != null)
-                .Select(r => new KomiseDegustator { Committee = r.AssignedCommittee!, Degustator = r.Degustator, Role = CommitteeRole.Member }))
+                .Select(r => new KomiseDegustator { CommitteeId = r.AssignedCommittee!.Id, Committee = r.AssignedCommittee!, Degustator = r.Degustator, Role = CommitteeRole.Member }))
             .ToList();
 
         if (assignments.Count == 0)

@@ -223,6 +223,40 @@ public partial class MainViewModel : ObservableObject
         await LoadScoreOverviewAsync();
     }
 
+    /// <summary>
+    /// Stores the medal bands as the window's grid holds them: new bands are added, edited ones
+    /// updated, and the year's bands no longer in the list deleted; medals of a deleted band stay
+    /// without a band.
+    /// </summary>
+    [RelayCommand]
+    private async Task SaveMedalSettingsAsync()
+    {
+        if (SelectedExhibitionYear == null)
+            return;
+
+        await using var db = await _dbContextFactory.CreateDbContextAsync();
+        var keptIds = MedalSettings.Where(m => m.Id != 0).Select(m => m.Id).ToList();
+        var removed = await db.MedalSettings
+            .Where(m => m.ExhibitionYearId == SelectedExhibitionYear.Id && !keptIds.Contains(m.Id))
+            .ToListAsync();
+        var removedIds = removed.Select(m => m.Id).ToList();
+        // Tracked awards have their band cleared by EF when the band is removed.
+        await db.Awards.Where(a => a.MedalSettingId != null && removedIds.Contains(a.MedalSettingId.Value)).LoadAsync();
+        db.MedalSettings.RemoveRange(removed);
+
+        foreach (var setting in MedalSettings)
+        {
+            setting.ExhibitionYearId = SelectedExhibitionYear.Id;
+            if (setting.Id == 0)
+                db.MedalSettings.Add(setting);
+            else
+                db.MedalSettings.Update(setting);
+        }
+
+        await db.SaveChangesAsync();
+        await LoadScoreOverviewAsync();
+    }
+
     private void RebuildUnallocatedSamples()
     {
         UnallocatedSamples.Clear();
