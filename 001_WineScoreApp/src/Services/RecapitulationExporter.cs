@@ -111,11 +111,11 @@ public static class RecapitulationExporter
         static bool Type(Sample s, string name) => s.GrapeVariety?.WineType?.Name == name;
         bool Young(Sample s) => s.WineVintage >= youngWineVintageThreshold;
 
-        var whiteYoung = samples.Count(s => Type(s, "Bílé víno") && Young(s));
-        var whiteOlder = samples.Count(s => Type(s, "Bílé víno") && !Young(s));
-        var redYoung = samples.Count(s => Type(s, "Červené víno") && Young(s));
-        var redOlder = samples.Count(s => Type(s, "Červené víno") && !Young(s));
-        var rose = samples.Count(s => !Type(s, "Bílé víno") && !Type(s, "Červené víno"));
+        var whiteYoung = samples.Count(s => Type(s, "Bílé") && Young(s));
+        var whiteOlder = samples.Count(s => Type(s, "Bílé") && !Young(s));
+        var redYoung = samples.Count(s => Type(s, "Červené") && Young(s));
+        var redOlder = samples.Count(s => Type(s, "Červené") && !Young(s));
+        var rose = samples.Count(s => !Type(s, "Bílé") && !Type(s, "Červené"));
         var grapeVarietyCount = samples.Where(s => s.GrapeVarietyId != 0).Select(s => s.GrapeVarietyId).Distinct().Count();
 
         return

@@ -28,7 +28,7 @@ public partial class MainViewModel : ObservableObject
     /// Maps committee id to the mean points of its scores in the selected year; committees without
     /// scores get no entry, so Average never sees an empty group.
     /// </summary>
-    private async Task<Dictionary<int, decimal>> GetResidualSugarAsync()
+    public async Task<Dictionary<int, decimal>> GetResidualSugarAsync()
     {
         if (SelectedExhibitionYear is null) return new Dictionary<int, decimal>();
         await using var db = await _dbContextFactory.CreateDbContextAsync();
