@@ -74,6 +74,9 @@ public class AppServicesTests
     public async Task LicenseGuardStripsReadsAndRestoresTheRegistration()
     {
         using var testDb = new TestDb();
+        // The program runs its database in WAL mode.
+        await using (var db = testDb.CreateDbContext())
+            await db.Database.ExecuteSqlRawAsync("PRAGMA journal_mode=WAL;");
         Assert.Null(DatabaseLicenseGuard.ReadRegisteredLicenseCode(testDb.Path));
 
         DatabaseLicenseGuard.RestoreLicense(testDb.Path, "LICENCE-A");
@@ -84,13 +87,20 @@ public class AppServicesTests
             Assert.Equal((1, 90f, 150f, 48), (organizer.LastLabelCopyCount, organizer.SingleLabelOffsetTopMm, organizer.SingleLabelOffsetLeftMm, organizer.SingleLabelFontSize));
             organizer.LicenseMunicipalityText = "Mikulov";
             await db.SaveChangesAsync();
+            await db.Database.ExecuteSqlRawAsync("PRAGMA wal_checkpoint(TRUNCATE);");
         }
 
-        DatabaseLicenseGuard.StripLicense(testDb.Path);
-        Assert.Null(DatabaseLicenseGuard.ReadRegisteredLicenseCode(testDb.Path));
-        DatabaseLicenseGuard.RestoreLicense(testDb.Path, "LICENCE-B");
-        Assert.Equal("LICENCE-B", DatabaseLicenseGuard.ReadRegisteredLicenseCode(testDb.Path));
-        await using (var db = testDb.CreateDbContext())
+        // As the main window saves a copy to give away: the copy is stripped and its file alone,
+        // without the -wal, is handed over.
+        var copy = Path.Combine(testDb.Folder, "copy.sqlite");
+        File.Copy(testDb.Path, copy);
+        DatabaseLicenseGuard.StripLicense(copy);
+        using var handedOver = new TestDb("handed-over.sqlite", migrate: false);
+        File.Copy(copy, handedOver.Path);
+        Assert.Null(DatabaseLicenseGuard.ReadRegisteredLicenseCode(handedOver.Path));
+        DatabaseLicenseGuard.RestoreLicense(handedOver.Path, "LICENCE-B");
+        Assert.Equal("LICENCE-B", DatabaseLicenseGuard.ReadRegisteredLicenseCode(handedOver.Path));
+        await using (var db = handedOver.CreateDbContext())
         {
             var organizer = await db.Organizers.SingleAsync();
             Assert.True(organizer.IsRegistered);

@@ -74,9 +74,24 @@ public class StartupTests : IDisposable
         }
 
         // The service backs up every five minutes; its run is called here directly.
+        var run = typeof(DatabaseBackupService).GetMethod("RunAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
         using (var service = new DatabaseBackupService(Factory))
-            await (Task)typeof(DatabaseBackupService).GetMethod("RunAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null)!;
-        var backup = Assert.Single(Directory.GetFiles(AppPaths.BackupDirectory, "winescore_*.sqlite"));
+        {
+            await (Task)run.Invoke(service, null)!;
+            // Names have one-second resolution: the first copy gets an older one, so the next run adds a second.
+            File.Move(Assert.Single(Directory.GetFiles(AppPaths.BackupDirectory, "winescore_*.sqlite")),
+                Path.Combine(AppPaths.BackupDirectory, "winescore_20000101_000000.sqlite"));
+            // A change after the first backup lands in the -wal file; the next run backs it up too.
+            await using (var db = Factory.CreateDbContext())
+            {
+                db.Winemakers.Add(new() { Name = "Petr Svoboda" });
+                await db.SaveChangesAsync();
+            }
+            await (Task)run.Invoke(service, null)!;
+        }
+        var backups = Directory.GetFiles(AppPaths.BackupDirectory, "winescore_*.sqlite");
+        Assert.Equal(2, backups.Length);
+        var backup = backups.Max()!;
         var newer = Path.Combine(AppPaths.BackupDirectory, "winescore_29991231_235959.sqlite");
         File.WriteAllText(newer, "not a database");
 
@@ -89,7 +104,7 @@ public class StartupTests : IDisposable
         Assert.Equal(AppPaths.DatabasePath + ".bad", recovery.BadFilePath);
         Assert.True(File.Exists(recovery.BadFilePath));
         await using (var db = Factory.CreateDbContext())
-            Assert.Equal("Jan Novák", (await db.Winemakers.SingleAsync()).Name);
+            Assert.Equal(["Jan Novák", "Petr Svoboda"], await db.Winemakers.OrderBy(w => w.Id).Select(w => w.Name).ToListAsync());
     }
 
     [Fact]

@@ -46,18 +46,19 @@ public sealed class DatabaseBackupService : IDisposable
                 return;
             }
 
-            // Skip when nothing changed since the last backup.
-            if (File.GetLastWriteTimeUtc(AppPaths.DatabasePath) <= _lastBackedUpWriteTimeUtc)
-            {
-                return;
-            }
-
-            // Merge any committed data in the WAL file into the main file before copying.
+            // Merge any committed data in the WAL file into the main file before comparing and
+            // copying: until then the changes live only in the -wal file.
             var db = await _dbContextFactory.CreateDbContextAsync();
             // TRUNCATE also empties the -wal file, so copying the main file alone captures every
             // committed change.
             try { await db.Database.ExecuteSqlRawAsync("PRAGMA wal_checkpoint(TRUNCATE);"); }
             finally { await db.DisposeAsync(); }
+
+            // Skip when nothing changed since the last backup.
+            if (File.GetLastWriteTimeUtc(AppPaths.DatabasePath) <= _lastBackedUpWriteTimeUtc)
+            {
+                return;
+            }
 
             Directory.CreateDirectory(AppPaths.BackupDirectory);
             // Names have one-second resolution; two copies in the same second overwrite each other

@@ -10,7 +10,9 @@ public static class DatabaseLicenseGuard
     /// <summary>Clears registration status from a copied database.</summary>
     public static void StripLicense(string path)
     {
-        using var connection = new SqliteConnection($"Data Source={path}");
+        // Not pooled: closing the connection writes the change from the -wal file into the file
+        // itself, which is what is handed over.
+        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
         // No WHERE clause: every organizer row loses its registration.
