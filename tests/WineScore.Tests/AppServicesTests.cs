@@ -43,6 +43,15 @@ public class AppServicesTests
         using var staging = new TestDb("staging.wsimport", migrate: false);
         await LegacyImportService.RunAsync(new LegacyImportOptions(
             Path.Combine(AppContext.BaseDirectory, "TestData", "Legacy"), staging.Path, true, true, true));
+        // The CSV import also writes a winemaker's note and a taster's preference and level.
+        string tasterName;
+        await using (var db = staging.CreateDbContext())
+        {
+            (await db.Winemakers.SingleAsync(w => w.Name == "Karel Dvořák")).Note = "bio";
+            var taster = await db.Degustators.OrderBy(d => d.Id).FirstAsync();
+            (tasterName, taster.Preference, taster.ExperienceLevel) = (taster.Name, TasterPreference.White, 5);
+            await db.SaveChangesAsync();
+        }
         using var live = new TestDb();
         await using (var db = live.CreateDbContext())
         {
@@ -62,7 +71,9 @@ public class AppServicesTests
         {
             Assert.Equal(["Lednice", "Mikulov", "Valtice"], await db.Municipalities.OrderBy(m => m.Name).Select(m => m.Name).ToListAsync());
             var dvorak = await db.Winemakers.Include(w => w.Municipality).SingleAsync(w => w.Name == "Karel Dvořák");
-            Assert.Equal("69201", dvorak.Municipality!.PostalCode);
+            Assert.Equal(("69201", "bio"), (dvorak.Municipality!.PostalCode, dvorak.Note));
+            var taster = await db.Degustators.SingleAsync(d => d.Name == tasterName);
+            Assert.Equal((TasterPreference.White, 5), (taster.Preference, taster.ExperienceLevel));
         }
 
         // A second import of the same file finds every name already there.

@@ -101,6 +101,7 @@ public static class LegacyStagingImporter
                 Address = winemaker.Address,
                 Phone = winemaker.Phone,
                 Email = winemaker.Email,
+                Note = winemaker.Note,
                 MunicipalityId = municipalityId,
             });
             imported++;
@@ -146,6 +147,8 @@ public static class LegacyStagingImporter
             live.Degustators.Add(new Degustator
             {
                 Name = degustator.Name,
+                Preference = degustator.Preference,
+                ExperienceLevel = degustator.ExperienceLevel,
                 MunicipalityId = municipalityId,
             });
             imported++;
