@@ -129,13 +129,15 @@ public class ReportTests(ReportFixture f) : IClassFixture<ReportFixture>
     [Fact]
     public void RecapitulationCountsSamplesByWineTypeAndVintage()
     {
-        var path = Export("recapitulation.xlsx", p => RecapitulationExporter.Export(p, f.Samples, 86.5m, 2024));
+        // Orange wine counts with the white.
+        var orange = new Sample { GrapeVarietyId = 99, WineVintage = 2024, GrapeVariety = new() { Name = "Oranžový veltlín", WineType = new() { Name = "Oranžové" } } };
+        var path = Export("recapitulation.xlsx", p => RecapitulationExporter.Export(p, [.. f.Samples, orange], 86.5m, 2024));
 
         var labels = Column(path, 1);
         var values = Column(path, 2);
         Assert.Equal(["CELKEM", "Bílá vína ročníku 2024", "Bílá vína starších ročníků", "Červená vína ročníku 2024", "Červená vína starších ročníků",
             "Rosé a klaret", "Bodový průměr všech vzorků", "Počet odrůd"], labels.Skip(1));
-        Assert.Equal(["8", "2", "2", "0", "2", "2", "86,5", "3"], values);
+        Assert.Equal(["9", "3", "2", "0", "2", "2", "86,5", "4"], values);
     }
 
     [Fact]

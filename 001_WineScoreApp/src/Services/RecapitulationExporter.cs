@@ -109,13 +109,15 @@ public static class RecapitulationExporter
     private static List<Line> BuildLines(IReadOnlyList<Sample> samples, decimal? averagePoints, int youngWineVintageThreshold)
     {
         static bool Type(Sample s, string name) => s.GrapeVariety?.WineType?.Name == name;
+        // Oranžové víno patří na stranu bílých, stejně jako v hlavním okně.
+        static bool White(Sample s) => Type(s, "Bílé") || Type(s, "Oranžové");
         bool Young(Sample s) => s.WineVintage >= youngWineVintageThreshold;
 
-        var whiteYoung = samples.Count(s => Type(s, "Bílé") && Young(s));
-        var whiteOlder = samples.Count(s => Type(s, "Bílé") && !Young(s));
+        var whiteYoung = samples.Count(s => White(s) && Young(s));
+        var whiteOlder = samples.Count(s => White(s) && !Young(s));
         var redYoung = samples.Count(s => Type(s, "Červené") && Young(s));
         var redOlder = samples.Count(s => Type(s, "Červené") && !Young(s));
-        var rose = samples.Count(s => !Type(s, "Bílé") && !Type(s, "Červené"));
+        var rose = samples.Count(s => !White(s) && !Type(s, "Červené"));
         var grapeVarietyCount = samples.Where(s => s.GrapeVarietyId != 0).Select(s => s.GrapeVarietyId).Distinct().Count();
 
         return

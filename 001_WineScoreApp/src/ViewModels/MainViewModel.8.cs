@@ -351,6 +351,7 @@ public partial class MainViewModel : ObservableObject
             // The in-memory objects are updated first so the lists change immediately. The
             // database rows are then loaded fresh and updated by id in a separate context.
             sample.CommitteeId = SelectedCommittee.Id;
+            sample.Committee = SelectedCommittee;
             UnallocatedSamples.Remove(sample);
             AllocatedSamples.Add(sample);
         }

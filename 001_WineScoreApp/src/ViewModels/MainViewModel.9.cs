@@ -66,6 +66,7 @@ public partial class MainViewModel : ObservableObject
                 // below repeats the change on tracked copies, since these instances are not
                 // tracked by the new context.
                 sample.CommitteeId = null;
+                sample.Committee = null;
                 AllocatedSamples.Remove(sample);
                 UnallocatedSamples.Add(sample);
             }
