@@ -15,7 +15,18 @@ public static class CsvSourceReader
     /// <returns>Záhlaví a datové řádky; řádek může mít méně buněk než záhlaví.</returns>
     public static SourceTable Read(string path)
     {
-        string text = File.ReadAllText(path);
+        string text;
+        try
+        {
+            // UTF-8, with or without a BOM, when the bytes are valid UTF-8.
+            text = File.ReadAllText(path, new UTF8Encoding(false, throwOnInvalidBytes: true));
+        }
+        catch (DecoderFallbackException)
+        {
+            // Else Windows-1250, in which Czech spreadsheet programs save "CSV (oddělený středníkem)".
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            text = File.ReadAllText(path, Encoding.GetEncoding(1250));
+        }
         string headerLine = text.Split('\n', 2)[0];
         // A semicolon wins a tie, which is how spreadsheet programs with a decimal comma write CSV.
         char separator = headerLine.Count(c => c == ';') >= headerLine.Count(c => c == ',') ? ';' : ',';

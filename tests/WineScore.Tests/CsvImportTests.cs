@@ -1,3 +1,4 @@
+using System.Text;
 using Microsoft.EntityFrameworkCore;
 using WineScore.CsvImport;
 using WineScore.Data.Entities;
@@ -27,6 +28,13 @@ public class CsvImportTests
         var commas = ReadCsv(folder, "Name,Town\nBílá,\"Brno, střed\"");
         Assert.Equal(["Name", "Town"], commas.Headers);
         Assert.Equal(["Bílá", "Brno, střed"], Assert.Single(commas.Rows));
+
+        // A file that is not valid UTF-8 is read as Windows-1250.
+        var path = Path.Combine(folder.Folder, "cp1250.csv");
+        File.WriteAllBytes(path, CodePagesEncodingProvider.Instance.GetEncoding(1250)!.GetBytes("Jméno;Poznámka\r\nJiří Šťastný;Žlutý muškát\r\n"));
+        var cp1250 = CsvSourceReader.Read(path);
+        Assert.Equal(["Jméno", "Poznámka"], cp1250.Headers);
+        Assert.Equal(["Jiří Šťastný", "Žlutý muškát"], Assert.Single(cp1250.Rows));
     }
 
     [Fact]
