@@ -75,7 +75,7 @@ public static class CsvImportService
         }
 
         // Zápisový kontext zůstává otevřený po celý import. await using uvolní kontext
-        // i při výjimce, takže soubor nezůstane držený a lze jej smazat.
+        // i při výjimce; připojení v poolu po dokončeném importu zavře ClearAllPools níže.
         await using WineScoreDbContext writeDb = new(dbOptions);
 
         // Municipality ids cached per run; the lookup is case-insensitive, so "Brno" and "brno"
@@ -169,6 +169,9 @@ public static class CsvImportService
         }
 
         await writeDb.SaveChangesAsync();
+        // Připojení v poolu by soubor drželo otevřený, takže by další import do stejné cesty
+        // dostal staré připojení; proto se pool po zápisu vyprázdní.
+        SqliteConnection.ClearAllPools();
 
         // Example: 10 rows with 2 empty names and 1 repeated name give imported 7, skipped 3.
         int skipped = skippedEmptyName + skippedDuplicateName;

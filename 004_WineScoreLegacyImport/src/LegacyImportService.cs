@@ -92,6 +92,10 @@ namespace WineScore.LegacyImport
                     options.BdeFolderPath, dbOptions, Log);
             }
 
+            // A pooled connection would keep the output file open, and a later run to the same
+            // path would get it back; clearing the pools closes it once the output is written.
+            SqliteConnection.ClearAllPools();
+
             return new LegacyImportSummary(
                 winemakersImported, winemakersSkipped,
                 degustatorsImported, degustatorsSkipped,

@@ -63,9 +63,11 @@ public class CsvImportTests
         }
 
         using var tasterOutput = new TestDb("tasters.wsimport", migrate: false);
+        List<ColumnMapping> tasterMappings = [new(0, ImportFields.Name), new(1, ImportFields.Preference), new(2, ImportFields.ExperienceLevel)];
+        // The second run to the same file in one session replaces the first run's rows.
+        await CsvImportService.RunAsync(new CsvImportOptions(ImportKind.Degustator, new SourceTable(["Jméno"], [["Zdeněk Žák"]]), tasterMappings, tasterOutput.Path));
         var tasters = new SourceTable(["Jméno", "Preference", "Úroveň"], [["Anna", "bílé", "5"], ["Josef", "Červená", "9"], ["Karel", "", "x"]]);
-        summary = await CsvImportService.RunAsync(new CsvImportOptions(ImportKind.Degustator, tasters,
-            [new(0, ImportFields.Name), new(1, ImportFields.Preference), new(2, ImportFields.ExperienceLevel)], tasterOutput.Path));
+        summary = await CsvImportService.RunAsync(new CsvImportOptions(ImportKind.Degustator, tasters, tasterMappings, tasterOutput.Path));
         Assert.Equal((3, 0), (summary.Imported, summary.Skipped));
         await using (var db = tasterOutput.CreateDbContext())
         {
