@@ -112,6 +112,9 @@ public partial class App : System.Windows.Application
         var mainWindow = Services.GetRequiredService<MainWindow>();
         // The window is shown before the recovery notice so the notice has a visible owner.
         mainWindow.Show();
+        // Registered once the window is up: a failure before it still ends the start instead of
+        // leaving a process with no window.
+        GlobalExceptionHandler.Register(this);
 
         // Obnova poškozené DB se musí sdělit hned na startu aplikace.
         if (recovery.Recovered)
