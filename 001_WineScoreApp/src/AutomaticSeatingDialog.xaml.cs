@@ -145,11 +145,21 @@ public partial class AutomaticSeatingDialog : FluentWindow
 
     private void OnChairCandidateFilterChanged(object sender, TextChangedEventArgs e)
     {
-        _chairCandidatesView.Refresh();
+        RefreshChairCandidates();
     }
 
     private void OnShowOnlySelectedChanged(object sender, RoutedEventArgs e)
     {
+        RefreshChairCandidates();
+    }
+
+    /// <summary>
+    /// A ticked chair leaves its row in an edit transaction on the view, during which WPF refuses
+    /// Refresh, so the grid's pending edit is committed first.
+    /// </summary>
+    private void RefreshChairCandidates()
+    {
+        ChairCandidatesGrid.CommitEdit(DataGridEditingUnit.Row, true);
         _chairCandidatesView.Refresh();
     }
 
@@ -181,9 +191,9 @@ public partial class AutomaticSeatingDialog : FluentWindow
         UpdateChairProgressText();
 
         // Unticking a chair while "only selected" is on has to hide the row at once, so the view
-        // is refreshed.
+        // is refreshed, once the row's own change has run to its end.
         if (ShowOnlySelectedCheckBox.IsChecked == true)
-            _chairCandidatesView.Refresh();
+            Dispatcher.BeginInvoke(new Action(RefreshChairCandidates));
 
         // Before the members are drawn, the member tab shows how many tasters are left once chairs
         // are ticked. After the draw, that text reports drawn counts instead and must not be
@@ -272,6 +282,8 @@ public partial class AutomaticSeatingDialog : FluentWindow
         if (!_chairsDrawn || _chairsConfirmed)
             return;
 
+        // Committed while the grid is still enabled; confirming disables it and then refreshes it.
+        ChairCandidatesGrid.CommitEdit(DataGridEditingUnit.Row, true);
         var assignments = _chairCandidates
             .Where(r => r.AssignedCommittee != null)
             .Select(r => (r.Degustator, r.AssignedCommittee!))
