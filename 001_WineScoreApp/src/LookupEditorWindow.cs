@@ -94,7 +94,9 @@ public partial class LookupEditorWindow : Wpf.Ui.Controls.FluentWindow
             });
         }
 
-        _view = CollectionViewSource.GetDefaultView(itemsSource);
+        // A view of the window's own: the collection's default view is shared with the combos of
+        // the main window and the dialogs, which the filter must not reach.
+        _view = new ListCollectionView((IList)itemsSource);
         _view.Filter = FilterItem;
         Grid.ItemsSource = _view;
         Grid.SelectionChanged += (_, _) => setSelectedItem(Grid.SelectedItem);
