@@ -452,7 +452,8 @@ public partial class MainViewModel : ObservableObject
         NotifyTableColorCounts();
     }
 
-    public int? OrganizerMunicipalityId { get; set; }
+    [ObservableProperty]
+    private int? organizerMunicipalityId;
     public bool OrganizerEditable => !OrganizerIsRegistered;
     public bool IsPaidEdition => OrganizerIsRegistered;
     public bool IsFreeEdition => !OrganizerIsRegistered;

@@ -279,6 +279,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(SampleCount));
         OnPropertyChanged(nameof(ExhibitorCount));
         OnPropertyChanged(nameof(CommitteesWithSamplesCount));
+        OnPropertyChanged(nameof(CommitteesWithoutSamplesCount));
         NotifyTableColorCounts();
         OnPropertyChanged(nameof(RepresentedGrapeVarietyCount));
         OnPropertyChanged(nameof(MaxSamplesPerTable));
@@ -342,6 +343,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(SampleCount));
         OnPropertyChanged(nameof(ExhibitorCount));
         OnPropertyChanged(nameof(CommitteesWithSamplesCount));
+        OnPropertyChanged(nameof(CommitteesWithoutSamplesCount));
         NotifyTableColorCounts();
         OnPropertyChanged(nameof(RepresentedGrapeVarietyCount));
         OnPropertyChanged(nameof(MaxSamplesPerTable));
@@ -358,18 +360,25 @@ public partial class MainViewModel : ObservableObject
     }
 
     // Lightweight refresh: unlike LoadSamplesAsync it never reloads the samples, it only
-    // updates the committee total and the number of committees with at least one taster.
+    // updates the committee total, the number of seated tasters and the number of committees
+    // with at least one taster.
     private async Task RefreshCommitteeOccupancyAsync()
     {
         TotalCommitteeCount = Committees.Count;
 
         if (SelectedExhibitionYear is null)
         {
+            TasterCount = 0;
             OccupiedCommitteeCount = 0;
             return;
         }
 
         await using var db = await _dbContextFactory.CreateDbContextAsync();
+        TasterCount = await db.KomiseDegustators
+            .Where(k => k.Committee.ExhibitionYearId == SelectedExhibitionYear.Id)
+            .Select(k => k.DegustatorId)
+            .Distinct()
+            .CountAsync();
         OccupiedCommitteeCount = await db.KomiseDegustators
             .Where(k => k.Committee.ExhibitionYearId == SelectedExhibitionYear.Id)
             .Select(k => k.CommitteeId)

@@ -18,8 +18,10 @@ public partial class MainViewModel : ObservableObject {
     [ObservableProperty]
     private int tasterCount;
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(UnoccupiedCommitteeCount), nameof(CommitteesWithoutSamplesCount))]
     private int totalCommitteeCount;
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(UnoccupiedCommitteeCount))]
     private int occupiedCommitteeCount;
 
     private int _organizerId;
