@@ -291,8 +291,6 @@ public partial class MainViewModel : ObservableObject
 
         List<Sample> data;
         List<Committee> committees;
-        int tasterCount;
-        int occupiedCommitteeCount;
         await using (var db = await _dbContextFactory.CreateDbContextAsync())
         {
             data = await db.Samples
@@ -310,19 +308,6 @@ public partial class MainViewModel : ObservableObject
                 .Where(c => c.ExhibitionYearId == SelectedExhibitionYear.Id)
                 .OrderBy(c => c.CommitteeNumber)
                 .ToListAsync();
-
-            // Query counts directly on the DB rather than over the freshly loaded Committees.
-            tasterCount = await db.KomiseDegustators
-                .Where(k => k.Committee.ExhibitionYearId == SelectedExhibitionYear.Id)
-                .Select(k => k.DegustatorId)
-                .Distinct()
-                .CountAsync();
-
-            occupiedCommitteeCount = await db.KomiseDegustators
-                .Where(k => k.Committee.ExhibitionYearId == SelectedExhibitionYear.Id)
-                .Select(k => k.CommitteeId)
-                .Distinct()
-                .CountAsync();
         }
 
         // Each loaded sample gets the in-memory SelectedExhibitionYear instance, so every grid row
@@ -336,9 +321,8 @@ public partial class MainViewModel : ObservableObject
         foreach (var c in committees)
             Committees.Add(c);
 
-        TasterCount = tasterCount;
-        TotalCommitteeCount = Committees.Count;
-        OccupiedCommitteeCount = occupiedCommitteeCount;
+        // Query counts directly on the DB rather than over the freshly loaded Committees.
+        await RefreshCommitteeOccupancyAsync();
 
         OnPropertyChanged(nameof(SampleCount));
         OnPropertyChanged(nameof(ExhibitorCount));
