@@ -289,6 +289,9 @@ public partial class AutomaticSeatingDialog : FluentWindow
             .Select(r => (r.Degustator, r.AssignedCommittee!))
             .ToList();
 
+        // Disabled while the save runs, so a second click cannot pass the guard above before the
+        // flag is set.
+        ConfirmChairsButton.IsEnabled = false;
         var skipped = await _viewModel.SaveChairAssignmentsAsync(assignments);
 
         // Set only after the save returns. Once set, the chair grid and draw button are locked,
@@ -435,6 +438,7 @@ public partial class AutomaticSeatingDialog : FluentWindow
             .Select(r => (r.Degustator, r.AssignedCommittee!))
             .ToList();
 
+        ConfirmMembersButton.IsEnabled = false;
         var skipped = await _viewModel.SaveMemberAssignmentsAsync(assignments);
 
         _membersConfirmed = true;
