@@ -427,7 +427,8 @@ public partial class MainViewModel : ObservableObject
             return;
 
         // Při jednoznačné homogenitě vzorků varujeme, než barvu stolu přepíšeme.
-        if (!IsColorAmbiguous(committeeId) && GetAutoDetectedColor(committeeId) != newColor)
+        var detectedColor = GetAutoDetectedColor(committeeId);
+        if (!IsColorAmbiguous(committeeId) && detectedColor != TableColorCategory.Empty && detectedColor != newColor)
         {
             var confirmed = MessageBox.Show(
                 "Podle přiřazených vzorků má tento stůl jednoznačně určenou barvu. Opravdu ji přepsat?",
