@@ -35,6 +35,9 @@ public partial class MainViewModel : ObservableObject
         // and the database update, even if the caller's sequence is lazy or changes.
         var toDeallocate = samples.ToList();
         var sampleIdsToCheck = toDeallocate.Select(s => s.Id).ToList();
+        // Taken before the first await, so the colour reset below reaches the table the samples
+        // left even if the user selects another table meanwhile.
+        var committee = SelectedCommittee;
         int scoredCount;
         await using (var checkDb = await _dbContextFactory.CreateDbContextAsync())
         {
@@ -85,16 +88,15 @@ public partial class MainViewModel : ObservableObject
             await db.SaveChangesAsync();
 
             // Stůl, na kterém nezůstal žádný vzorek, přijde o ručně nastavenou barvu.
-            var committee = SelectedCommittee;
             // Only a table that had a manual colour and now has no sample in Samples loses it; a
             // table that still holds samples keeps its colour.
-            if (committee is { ManualColor: { } } && !Samples.Any(s => s.CommitteeId == SelectedCommittee.Id))
+            if (committee is { ManualColor: { } } && !Samples.Any(s => s.CommitteeId == committee.Id))
             {
                 committee.ManualColor = null;
                 // A fresh context is used so the colour reset is saved apart from the sample and
                 // score changes already committed above.
                 await using var colorDb = await _dbContextFactory.CreateDbContextAsync();
-                var entity = await colorDb.Committees.FindAsync(SelectedCommittee.Id);
+                var entity = await colorDb.Committees.FindAsync(committee.Id);
                 if (entity is not null)
                 {
                     entity.ManualColor = null;
