@@ -82,7 +82,9 @@ public sealed class SearchableCombo<TItem> where TItem : class
             ? _allItems
             : _allItems.Where(item => _matches(item, term)).Take(_maxResults);
         _resultsList.ItemsSource = source.ToList();
-        _popup.IsOpen = true;
+        // As when typing, nothing matching keeps the popup closed, so Enter still reaches the
+        // free-text handler.
+        _popup.IsOpen = _resultsList.Items.Count > 0;
         _searchBox.Focus();
     }
 
