@@ -22,8 +22,7 @@ public partial class DegustatorDialog : Wpf.Ui.Controls.FluentWindow
         InitializeComponent();
         _saveNewMunicipality = saveNewMunicipality;
         _existingDegustators = existingDegustators;
-        // When editing, the passed entity itself is mutated, so the caller's object changes even
-        // if OK validation later returns early.
+        // When editing, the passed entity itself is mutated once OK passes every check.
         Result = existing ?? new Degustator { Name = initialName ?? string.Empty, MunicipalityId = initialMunicipality?.Id };
         Title = existing == null ? "Nový hodnotitel" : "Upravit hodnotitele";
 
@@ -77,20 +76,13 @@ public partial class DegustatorDialog : Wpf.Ui.Controls.FluentWindow
             return;
         }
 
-        Result.Name = NameBox.Text.Trim();
-        Result.MunicipalityId = _municipalitySearch.Selected?.Id;
-        // The navigation is cleared so only MunicipalityId decides the link and a stale object
-        // cannot override it.
-        Result.Municipality = null;
-        Result.Preference = PreferenceCombo.SelectedValue is TasterPreference p ? p : TasterPreference.None;
-        Result.ExperienceLevel = ExperienceLevelCombo.SelectedItem is int x ? x : 3;
-
         // The entity's own Id is skipped so editing a taster without renaming does not flag
-        // itself; names compare case-insensitively, within the same municipality only.
+        // itself; names compare case-insensitively, within the same municipality only. The check
+        // runs before Result is written, so answering No leaves an edited taster unchanged.
         var duplicate = _existingDegustators.FirstOrDefault(d =>
             d.Id != Result.Id
-            && string.Equals(d.Name, Result.Name, StringComparison.OrdinalIgnoreCase)
-            && d.MunicipalityId == Result.MunicipalityId);
+            && string.Equals(d.Name, NameBox.Text.Trim(), StringComparison.OrdinalIgnoreCase)
+            && d.MunicipalityId == _municipalitySearch.Selected?.Id);
         if (duplicate is not null)
         {
             var obec = _municipalitySearch.Selected?.Name ?? "?";
@@ -105,6 +97,14 @@ public partial class DegustatorDialog : Wpf.Ui.Controls.FluentWindow
                 return;
             }
         }
+
+        Result.Name = NameBox.Text.Trim();
+        Result.MunicipalityId = _municipalitySearch.Selected?.Id;
+        // The navigation is cleared so only MunicipalityId decides the link and a stale object
+        // cannot override it.
+        Result.Municipality = null;
+        Result.Preference = PreferenceCombo.SelectedValue is TasterPreference p ? p : TasterPreference.None;
+        Result.ExperienceLevel = ExperienceLevelCombo.SelectedItem is int x ? x : 3;
 
         DialogResult = true;
     }

@@ -77,6 +77,29 @@ public partial class WinemakerDialog : FluentWindow
             _municipalitySearch.Focus();
             return;
         }
+        // Runs on the trimmed entries before Result is written, so trimmed names match; a null and
+        // a blank address count as equal, and the record itself is skipped by Id.
+        var duplicate = _existingWinemakers.FirstOrDefault(w =>
+            w.Id != Result.Id
+            && string.Equals(w.Name, NameBox.Text.Trim(), StringComparison.OrdinalIgnoreCase)
+            && w.MunicipalityId == _municipalitySearch.Selected?.Id
+            && string.Equals(w.Address ?? "", AddressBox.Text.Trim(), StringComparison.OrdinalIgnoreCase));
+        if (duplicate is not null)
+        {
+            var municipalityName = _municipalitySearch.Selected?.Name ?? "?";
+            var answer = MessageBox.Show(
+                $"Dodavatel „{duplicate.Name}“ z obce {municipalityName} se stejnou adresou už v číselníku existuje. Opravdu chcete založit dalšího se stejným jménem, obcí a adresou, nebo se vraťte a údaje upravte?",
+                "WineScore", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            // Anything but Yes returns to the form with the name selected, without closing; Result
+            // is left as it was.
+            if (answer != MessageBoxResult.Yes)
+            {
+                NameBox.Focus();
+                NameBox.SelectAll();
+                return;
+            }
+        }
+
         Result.Name = NameBox.Text.Trim();
         Result.Address = string.IsNullOrWhiteSpace(AddressBox.Text) ? null : AddressBox.Text.Trim();
         Result.MunicipalityId = _municipalitySearch.Selected?.Id;
@@ -86,29 +109,6 @@ public partial class WinemakerDialog : FluentWindow
         Result.Phone = string.IsNullOrWhiteSpace(PhoneBox.Text) ? null : PhoneBox.Text.Trim();
         Result.Email = string.IsNullOrWhiteSpace(EmailBox.Text) ? null : EmailBox.Text.Trim();
         Result.Note = string.IsNullOrWhiteSpace(NoteBox.Text) ? null : NoteBox.Text.Trim();
-
-        // Runs after the fields are normalised, so trimmed names match; a null and a blank address
-        // count as equal, and the record itself is skipped by Id.
-        var duplicate = _existingWinemakers.FirstOrDefault(w =>
-            w.Id != Result.Id
-            && string.Equals(w.Name, Result.Name, StringComparison.OrdinalIgnoreCase)
-            && w.MunicipalityId == Result.MunicipalityId
-            && string.Equals(w.Address ?? "", Result.Address ?? "", StringComparison.OrdinalIgnoreCase));
-        if (duplicate is not null)
-        {
-            var municipalityName = _municipalitySearch.Selected?.Name ?? "?";
-            var answer = MessageBox.Show(
-                $"Dodavatel „{duplicate.Name}“ z obce {municipalityName} se stejnou adresou už v číselníku existuje. Opravdu chcete založit dalšího se stejným jménem, obcí a adresou, nebo se vraťte a údaje upravte?",
-                "WineScore", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-            // Anything but Yes returns to the form with the name selected, without closing; Result
-            // keeps the values already written.
-            if (answer != MessageBoxResult.Yes)
-            {
-                NameBox.Focus();
-                NameBox.SelectAll();
-                return;
-            }
-        }
 
         DialogResult = true;
     }
