@@ -87,9 +87,10 @@ public static class ImportFields
         if (Contains(value, "jmen", "jméno", "name")) return Find(available, Name) ?? Skip;
         if (Contains(value, "adres", "address")) return Find(available, Address) ?? Skip;
         if (Contains(value, "obec", "měst", "mesto", "city", "town")) return Find(available, Municipality) ?? Skip;
-        // "tel" also matches any header containing those letters, so this rule must stay after the
-        // earlier, more specific ones.
-        if (Contains(value, "telefon", "phone", "tel")) return Find(available, Phone) ?? Skip;
+        // "tel" also matches any header containing those letters (such as "hodnotitele"), so this
+        // rule must stay after the earlier, more specific ones, and where Phone is not offered the
+        // later rules are still tried.
+        if (Contains(value, "telefon", "phone", "tel") && Find(available, Phone) is { } phone) return phone;
         // Placed after the phone rule, so a header with both "tel" and "mail" maps to Phone.
         if (Contains(value, "mail")) return Find(available, Email) ?? Skip;
         if (Contains(value, "poznám", "poznam", "note")) return Find(available, Note) ?? Skip;
