@@ -83,14 +83,16 @@ namespace WineScore.LegacyImport
         }
 
         /// <summary>
-        /// Importing needs a folder and at least one checked table. Nothing else re-evaluates this
-        /// when the checkboxes change.
+        /// Importing needs a folder and at least one checked table. Re-evaluated also whenever the
+        /// user ticks or unticks a table.
         /// </summary>
         private void UpdateImportButtonState()
         {
             ImportButton.IsEnabled = !string.IsNullOrEmpty(FolderBox.Text)
                 && (ImportWinemakersBox.IsChecked == true || ImportDegustatorsBox.IsChecked == true || ImportNotesBox.IsChecked == true);
         }
+
+        private void OnTableSelectionChanged(object sender, RoutedEventArgs e) => UpdateImportButtonState();
 
         private async void OnSaveImport(object sender, RoutedEventArgs e)
         {
