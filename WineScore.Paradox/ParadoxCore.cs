@@ -208,7 +208,7 @@ internal static class ParadoxValueCodec
     /// Day numbers stored in DATE fields are shifted by this constant to get the serial day number
     /// that SdnToGregorian expects.
     /// </summary>
-    private const int SdnDateOffset = 1721_425;
+    private const int SdnDateOffset = 1721425;
 
     internal static readonly Encoding Windows1250;
 
@@ -337,7 +337,7 @@ internal static class ParadoxValueCodec
         long jj = f / 146097;
         f = f % 146097 / 4 * 4 + 3;
         int year = (int)(jj * 100 + f / 1461);
-        f = (int)(f % 1461 / 4 + 1) * 5 - 3;
+        f = (f % 1461 / 4 + 1) * 5 - 3;
         int month = (int)(f / 153);
         int day = (int)(f % 153 / 5 + 1);
 

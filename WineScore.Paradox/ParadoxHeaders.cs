@@ -37,7 +37,7 @@ internal sealed record ParadoxHeaderInfo(
     int NumFields
 );
 
-internal static partial class ParadoxHeaderReader
+internal static class ParadoxHeaderReader
 {
     /// <summary>Pevná část hlavičky .DB (bajty 0–87).</summary>
     private const int FixedHeaderSize = 0x58;
