@@ -239,7 +239,7 @@ public partial class MainWindow
         var vm = _viewModel;
         var assignments = await vm.LoadAllCommitteeTastersAsync();
         var varietyNamesByCommittee = await vm.LoadCommitteeVarietyNamesAsync();
-        var averageScoresByCommittee = await vm.GetResidualSugarAsync();
+        var averageScoresByCommittee = await vm.LoadCommitteeAverageScoresAsync();
         await ShowReportPreviewAsync(
             () => CommitteeAssignmentExporter.BuildPdfDocument(assignments, varietyNamesByCommittee, averageScoresByCommittee, d.Year.Name, vm.OrganizerName, d.Limited, vm.IsFreeEdition),
             "Hodnotící komise u stolů", "Hodnotici_komise_u_stolu",
