@@ -85,9 +85,9 @@ public partial class DegustatorDialog : Wpf.Ui.Controls.FluentWindow
             && d.MunicipalityId == _municipalitySearch.Selected?.Id);
         if (duplicate is not null)
         {
-            var obec = _municipalitySearch.Selected?.Name ?? "?";
+            var municipalityName = _municipalitySearch.Selected?.Name ?? "?";
             var confirm = MessageBox.Show(
-                $"Hodnotitel „{duplicate.Name}“ z obce {obec} už v číselníku existuje. Opravdu chcete založit dalšího se stejným jménem a obcí, nebo se vraťte a jméno upravte (např. doplňte rozlišující údaj)?",
+                $"Hodnotitel „{duplicate.Name}“ z obce {municipalityName} už v číselníku existuje. Opravdu chcete založit dalšího se stejným jménem a obcí, nebo se vraťte a jméno upravte (např. doplňte rozlišující údaj)?",
                 "WineScore", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             // Anything but Yes keeps the dialog open with the name selected for correction.
             if (confirm != MessageBoxResult.Yes)

@@ -145,10 +145,10 @@ public partial class SingleLabelPrintWindow : FluentWindow
     /// </summary>
     private static int EstimateFittingFontSize(string text, float widthMm, float heightMm, float marginMm = 2f)
     {
-        var localeHeightPoints = (heightMm - 2 * marginMm) * 72.0 / 25.4;
-        var localeWidthPoints = (widthMm - 2 * marginMm) * 72.0 / 25.4;
-        var heightFit = localeHeightPoints * 0.85;
-        var widthFit = text.Length > 0 ? localeWidthPoints / (text.Length * 0.62) : heightFit;
+        var innerHeightPoints = (heightMm - 2 * marginMm) * 72.0 / 25.4;
+        var innerWidthPoints = (widthMm - 2 * marginMm) * 72.0 / 25.4;
+        var heightFit = innerHeightPoints * 0.85;
+        var widthFit = text.Length > 0 ? innerWidthPoints / (text.Length * 0.62) : heightFit;
         return Math.Clamp((int)Math.Floor(Math.Min(heightFit, widthFit)), 8, 200);
     }
 

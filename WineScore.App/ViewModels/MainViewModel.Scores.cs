@@ -133,19 +133,19 @@ public partial class MainViewModel : ObservableObject
         }
 
         await using var db = await _dbContextFactory.CreateDbContextAsync();
-        var sc = await db.Scores.FindAsync(row.Score.Id);
-        if (sc == null)
+        var score = await db.Scores.FindAsync(row.Score.Id);
+        if (score == null)
             return;
 
-        sc.Points = points;
+        score.Points = points;
         // A manual edit overwrites the entry method, user and timestamp, so the record always
         // shows the last person who changed the points.
-        sc.EntryMethod = EntryMethod.Manual;
-        sc.EnteredBy = Environment.UserName;
-        sc.Timestamp = DateTime.Now;
-        var s = await db.Samples.FindAsync(sc.SampleId);
-        if (s != null)
-            s.Note = note;
+        score.EntryMethod = EntryMethod.Manual;
+        score.EnteredBy = Environment.UserName;
+        score.Timestamp = DateTime.Now;
+        var sample = await db.Samples.FindAsync(score.SampleId);
+        if (sample != null)
+            sample.Note = note;
 
         await db.SaveChangesAsync();
         await LoadScoreOverviewAsync();
