@@ -6,7 +6,7 @@ namespace WineScore.CsvImport;
 /// <param name="Kind">Typ importovaných záznamů.</param>
 /// <param name="Source">Načtený zdroj dat.</param>
 /// <param name="Mappings">Mapování sloupců zdroje na cílová pole.</param>
-/// <param name="OutputSqlitePath">Cesta k vystupnímu souboru wine.sqlite.</param>
+/// <param name="OutputSqlitePath">Cesta k výstupnímu souboru .wsimport.</param>
 public sealed record CsvImportOptions(
     ImportKind Kind,
     SourceTable Source,

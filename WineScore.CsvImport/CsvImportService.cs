@@ -47,7 +47,7 @@ public static class CsvImportService
     }
 
     /// <summary>
-    /// Spustí import do nového souboru wine.sqlite.
+    /// Spustí import do nového souboru .wsimport.
     /// </summary>
     /// <param name="options">Parametry importu.</param>
     /// <param name="log">Volitelný callback pro průběžné zprávy.</param>
@@ -68,7 +68,7 @@ public static class CsvImportService
             .UseSqlite($"Data Source={options.OutputSqlitePath}")
             .Options;
 
-        // Schéma vytvoří migrace, takže nová wine.sqlite dostane správnou strukturu.
+        // Schéma vytvoří migrace, takže nový soubor .wsimport dostane správnou strukturu.
         await using (WineScoreDbContext db = new(dbOptions))
         {
             await db.Database.MigrateAsync();
