@@ -157,7 +157,7 @@ namespace WineScore.LegacyImport
             HashSet<string> seenNames = new(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, int> municipalityIdByName = new(StringComparer.OrdinalIgnoreCase);
 
-            int importer = 0;
+            int imported = 0;
             int skippedEmptyName = 0;
             int skippedDuplicateName = 0;
 
@@ -198,15 +198,15 @@ namespace WineScore.LegacyImport
                         Phone = string.IsNullOrWhiteSpace(record.GetString("Telefon")) ? null : record.GetString("Telefon")!.Trim(),
                         Email = string.IsNullOrWhiteSpace(record.GetString("E-mail")) ? null : record.GetString("E-mail")!.Trim()
                     });
-                    importer++;
+                    imported++;
                 }
             }
 
             await db.SaveChangesAsync();
 
             int skipped = skippedEmptyName + skippedDuplicateName;
-            report($"Dodavatel.DB: naimportováno {importer} dodavatelů, přeskočeno {skipped} (prázdné jméno: {skippedEmptyName}, duplicitní jméno: {skippedDuplicateName}).");
-            return (importer, skipped);
+            report($"Dodavatel.DB: naimportováno {imported} dodavatelů, přeskočeno {skipped} (prázdné jméno: {skippedEmptyName}, duplicitní jméno: {skippedDuplicateName}).");
+            return (imported, skipped);
         }
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace WineScore.LegacyImport
             HashSet<string> seenNames = new(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, int> municipalityIdByName = new(StringComparer.OrdinalIgnoreCase);
 
-            int importer = 0;
+            int imported = 0;
             int skippedEmptyName = 0;
             int skippedDuplicateName = 0;
 
@@ -265,15 +265,15 @@ namespace WineScore.LegacyImport
                         Name = name,
                         MunicipalityId = municipalityId
                     });
-                    importer++;
+                    imported++;
                 }
             }
 
             await db.SaveChangesAsync();
 
             int skipped = skippedEmptyName + skippedDuplicateName;
-            report($"Degustator.DB: naimportováno {importer} hodnotitelů, přeskočeno {skipped} (prázdné jméno: {skippedEmptyName}, duplicitní jméno: {skippedDuplicateName}).");
-            return (importer, skipped);
+            report($"Degustator.DB: naimportováno {imported} hodnotitelů, přeskočeno {skipped} (prázdné jméno: {skippedEmptyName}, duplicitní jméno: {skippedDuplicateName}).");
+            return (imported, skipped);
         }
 
         /// <summary>
@@ -302,7 +302,7 @@ namespace WineScore.LegacyImport
             await using WineScoreDbContext db = new(dbOptions);
 
             HashSet<string> seenValues = new(StringComparer.OrdinalIgnoreCase);
-            int importer = 0;
+            int imported = 0;
             int skippedEmpty = 0;
             int skippedDuplicate = 0;
 
@@ -322,14 +322,14 @@ namespace WineScore.LegacyImport
                 }
 
                 db.Notes.Add(new Note { Text = value });
-                importer++;
+                imported++;
             }
 
             await db.SaveChangesAsync();
 
             int skipped = skippedEmpty + skippedDuplicate;
-            report($"Vzorky.DB (pole Poznamka): naimportováno {importer} poznámek, přeskočeno {skipped} (prázdné: {skippedEmpty}, duplicitní: {skippedDuplicate}).");
-            return (importer, skipped);
+            report($"Vzorky.DB (pole Poznamka): naimportováno {imported} poznámek, přeskočeno {skipped} (prázdné: {skippedEmpty}, duplicitní: {skippedDuplicate}).");
+            return (imported, skipped);
         }
 
         /// <summary>
