@@ -355,7 +355,7 @@ public partial class MainViewModel : ObservableObject
         return (whites, reds);
     }
 
-    /// <summary>Jednoznačná barva podle navržených typů vzorků, nebo None. Remíza = Red.</summary>
+    /// <summary>Jednoznačná barva podle navržených typů vzorků, nebo Empty. Remíza = Red.</summary>
     private TableColorCategory GetAutoDetectedColor(int committeeId)
     {
         var (whites, reds) = CountLeanings(committeeId);
@@ -387,7 +387,7 @@ public partial class MainViewModel : ObservableObject
         SelectedCommittee is not null ? GetTableColorCategory(SelectedCommittee) : TableColorCategory.Empty;
 
     /// <summary>
-    /// Recolouring is offered only as a switch between White and Red; a table whose colour is None
+    /// Recolouring is offered only as a switch between White and Red; a table whose colour is Empty
     /// can use neither command.
     /// </summary>
     public bool SelectedCommitteeCanSetWhite =>
