@@ -1,7 +1,5 @@
 using System.Globalization;
-using System.Windows;
 using System.Windows.Data;
-using Wpf.Ui.Controls;
 using WineScore.Data.Entities;
 
 namespace WineScore.App;
