@@ -152,7 +152,7 @@ public partial class MainViewModel : ObservableObject
     {
         get
         {
-            // Tables counted as None, with no samples and no manual colour, are left out of the
+            // Tables counted as Empty, with no samples and no manual colour, are left out of the
             // average.
             var totalTables = WhiteTableCount + RedTableCount;
             // Decimal comma is forced by replacing the dot, whatever the current culture. Example:
